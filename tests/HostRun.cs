@@ -8,7 +8,7 @@ using System.Threading;
 namespace NORTAZA.Tests
 {
     /// <summary>
-    /// Runs the README's start command (the stand-in host with the plug-ins) on a private data
+    /// Runs the README's start command (the stand-in host with the plug-ins, bin/Rhino bin/RhinoCommon.exe ...) on a private data
     /// folder, typing lines into it; "sleep N" waits N seconds instead. Kills the bridges it started.
     /// </summary>
     sealed class HostRun : IDisposable
@@ -27,7 +27,7 @@ namespace NORTAZA.Tests
 
         public Process Start(params string[] plugIns)
         {
-            var info = new ProcessStartInfo("mono", "bin/RhinoCommon.exe " + string.Join(" ", (plugIns.Length > 0 ? plugIns : new[] { "CalvaNia.dll", "NORTAZAFileImport.dll" }).Select(p => "bin/" + p)))
+            var info = new ProcessStartInfo(Path.Combine(Root, "bin", "Rhino"), "bin/RhinoCommon.exe " + string.Join(" ", (plugIns.Length > 0 ? plugIns : new[] { "CalvaNia.dll", "NORTAZAFileImport.dll" }).Select(p => "bin/" + p)))
             {
                 WorkingDirectory = Root,
                 UseShellExecute = false,
@@ -77,10 +77,7 @@ namespace NORTAZA.Tests
 
         public void Dispose()
         {
-            foreach (Process bridge in Process.GetProcessesByName("NORTAZABridge"))
-            {
-                try { bridge.Kill(); } catch (Exception) { }
-            }
+            Process.Start("pkill", "-f NORTAZABridge.exe").WaitForExit();
             foreach (Process host in Outputs.Keys.Where(p => !p.HasExited))
                 host.Kill();
             try { Directory.Delete(Dir, true); } catch (Exception) { }
