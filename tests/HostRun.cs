@@ -25,6 +25,8 @@ namespace NORTAZA.Tests
             return dir;
         }
 
+        public readonly System.Collections.Generic.Dictionary<Process, StringBuilder> Outputs = new System.Collections.Generic.Dictionary<Process, StringBuilder>();
+
         public Process Start(params string[] plugIns)
         {
             var info = new ProcessStartInfo(Path.Combine(Root, "bin", "Rhino"), "bin/RhinoCommon.exe " + string.Join(" ", (plugIns.Length > 0 ? plugIns : new[] { "CalvaNia.dll", "NORTAZAFileImport.dll" }).Select(p => "bin/" + p)))
@@ -43,8 +45,6 @@ namespace NORTAZA.Tests
             Outputs[process] = output;
             return process;
         }
-
-        public readonly System.Collections.Generic.Dictionary<Process, StringBuilder> Outputs = new System.Collections.Generic.Dictionary<Process, StringBuilder>();
 
         public static void Type(Process process, params string[] lines)
         {

@@ -28,8 +28,6 @@ namespace Rhino.UI.Controls
                 EtoHost.SetTimer((UITimer)_values["Widget"], name == "Start");
             if (name == "ShowDialog")
                 return ShowDialog();
-            if (method.ReturnType == typeof(bool) && (name == "get_Enabled" || name == "get_Visible"))
-                return true;
             return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
         }
 
@@ -47,7 +45,7 @@ namespace Rhino.UI.Controls
         }
     }
 
-    public class EtoHost : Eto.Platform
+    class EtoHost : Eto.Platform
     {
         private static readonly Dictionary<UITimer, DateTime> Timers = new Dictionary<UITimer, DateTime>();
 

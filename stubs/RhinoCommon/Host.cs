@@ -13,7 +13,7 @@ using Rhino.UI.Controls;
 
 namespace Rhino
 {
-    public static class Host
+    static class Host
     {
         private static readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
         private static string _shownTexts = "";

@@ -39,8 +39,8 @@ namespace Rhino.FileIO
 
 namespace Rhino.PlugIns
 {
-    public enum PlugInLoadTime { Disabled, AtStartup, WhenNeeded }
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum PlugInLoadTime { AtStartup, WhenNeeded }
+    public enum LoadReturnCode { Success }
 
     /// <summary>Keeps values in memory for the life of the host.</summary>
     public class PersistentSettings
@@ -67,8 +67,8 @@ namespace Rhino.PlugIns
     {
         internal static readonly List<PlugIn> Loaded = new List<PlugIn>();
 
-        public Guid Id { get; internal set; }
-        public string Name { get; internal set; }
+        internal Guid Id { get; set; }
+        internal string Name { get; set; }
         public PersistentSettings Settings { get; } = new PersistentSettings();
         public virtual PlugInLoadTime LoadTime { get { return PlugInLoadTime.WhenNeeded; } }
 
@@ -84,7 +84,7 @@ namespace Rhino.PlugIns
         }
 
         /// <summary>$XDG_CONFIG_HOME/RhinoStandIn/Plug-ins, else ~/.config/RhinoStandIn/Plug-ins.</summary>
-        public static string SettingsRoot
+        private static string SettingsRoot
         {
             get
             {
@@ -160,8 +160,8 @@ namespace Rhino.PlugIns
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
-    public enum RunMode { Interactive, Scripted }
+    public enum Result { Success, Cancel, Failure }
+    public enum RunMode { Interactive }
 
     public abstract class Command
     {
@@ -188,7 +188,7 @@ namespace Rhino.Commands
 
 namespace Rhino.UI
 {
-    public enum PanelType { PerDoc, System }
+    public enum PanelType { System }
 
     public static class RhinoEtoApp
     {
@@ -203,10 +203,10 @@ namespace Rhino.UI
         internal static readonly Dictionary<Guid, string> Captions = new Dictionary<Guid, string>();
         internal static readonly Dictionary<Guid, Eto.Forms.Control> Open = new Dictionary<Guid, Eto.Forms.Control>();
 
-        public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, Icon icon, PanelType panelType2)
+        public static void RegisterPanel(PlugIn plugin, Type type, string caption, Icon icon, PanelType panelType)
         {
-            Registered[panelType.GUID] = panelType;
-            Captions[panelType.GUID] = caption;
+            Registered[type.GUID] = type;
+            Captions[type.GUID] = caption;
             RhinoApp.WriteLine("Panel registered: " + caption + " (icon " + icon.Width + "x" + icon.Height + ")");
         }
 

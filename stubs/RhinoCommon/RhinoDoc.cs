@@ -21,7 +21,7 @@ namespace Rhino
 
         public ObjectTable Objects { get; } = new ObjectTable();
         public GroupTable Groups { get; } = new GroupTable();
-        public List<Layer> Layers { get; } = new List<Layer> { new Layer { Name = "Default" } };
+        public List<Layer> Layers { get; } = new List<Layer> { new Layer() };
         public RenderMaterialTable RenderMaterials { get; } = new RenderMaterialTable();
         public ViewTable Views { get; } = new ViewTable();
         internal readonly List<string> UndoRecords = new List<string>();
@@ -132,7 +132,7 @@ namespace Rhino
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectType { None, Point, Curve, Brep, Mesh, Light, Annotation }
+    public enum ObjectType { Mesh, Light, Annotation }
 
     public class ObjectEnumeratorSettings
     {
@@ -148,7 +148,7 @@ namespace Rhino.DocObjects
     {
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public ObjectType ObjectType { get { return ObjectType.Mesh; } }
-        public string Name { get; internal set; }
+        internal string Name;
         internal readonly List<Point3d> Vertices = new List<Point3d>();
         internal RenderMaterial RenderMaterial;
         internal bool IsSelected;
@@ -159,11 +159,10 @@ namespace Rhino.DocObjects
 
     public class Layer
     {
-        public string Name { get; set; }
         public RenderMaterial RenderMaterial { get; set; }
     }
 
-    public enum TextureType { None, Bitmap, Bump, Transparency, Emap, PBR_BaseColor, PBR_Subsurface, PBR_SubsurfaceScattering, PBR_SubsurfaceScatteringRadius, PBR_Metallic, PBR_Specular, PBR_SpecularTint, PBR_Roughness, PBR_Anisotropic, PBR_Anisotropic_Rotation, PBR_Sheen, PBR_SheenTint, PBR_Clearcoat, PBR_ClearcoatRoughness, PBR_OpacityIor, PBR_OpacityRoughness, PBR_Emission, PBR_AmbientOcclusion, PBR_Displacement, PBR_ClearcoatBump, PBR_Alpha }
+    public enum TextureType { Bump, PBR_BaseColor, PBR_Metallic, PBR_Specular, PBR_Roughness, PBR_Clearcoat, PBR_ClearcoatRoughness, PBR_OpacityIor, PBR_Emission, PBR_AmbientOcclusion, PBR_Displacement, PBR_Alpha }
 
     public class Texture
     {
@@ -306,14 +305,11 @@ namespace Rhino.Display
 {
     public struct Color4f
     {
-        public Color4f(float red, float green, float blue, float alpha) { R = red; G = green; B = blue; A = alpha; }
+        private readonly float[] _rgba;
 
-        public float R { get; }
-        public float G { get; }
-        public float B { get; }
-        public float A { get; }
+        public Color4f(float red, float green, float blue, float alpha) { _rgba = new[] { red, green, blue, alpha }; }
 
-        public override string ToString() { return string.Join(",", new[] { R, G, B, A }.Select(f => f.ToString(CultureInfo.InvariantCulture))); }
+        public override string ToString() { return string.Join(",", (_rgba ?? new float[4]).Select(f => f.ToString(CultureInfo.InvariantCulture))); }
     }
 }
 
@@ -321,22 +317,22 @@ namespace Rhino.Geometry
 {
     public struct Point3d
     {
-        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        internal Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public static Point3d Origin { get { return new Point3d(0, 0, 0); } }
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
+        internal double X { get; }
+        internal double Y { get; }
+        internal double Z { get; }
     }
 
     public struct Vector3d
     {
-        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        internal Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public static Vector3d XAxis { get { return new Vector3d(1, 0, 0); } }
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
+        internal double X { get; }
+        internal double Y { get; }
+        internal double Z { get; }
     }
 
     /// <summary>A rotation about an axis through a centre point.</summary>
