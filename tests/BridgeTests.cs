@@ -137,7 +137,7 @@ namespace NORTAZA.Tests
         }
 
         [Fact]
-        public void QueueCountsInboxJobsLessTheOneImportingPlusTheBridgeQueue()
+        public void QueueCountsWaitingInboxJobsPlusTheBridgeQueue()
         {
             using (var run = new HostRun())
             {
@@ -147,7 +147,7 @@ namespace NORTAZA.Tests
                 Job(run, "1.job", "/x", "");
                 Job(run, "2.job", "/y", "");
                 Status(run, "downloading", "C", 0, 3);
-                Assert.Equal(4, NORTAZABridge.QueueRemaining());
+                Assert.Equal(5, NORTAZABridge.QueueRemaining());
                 NORTAZABridge.SetState("idle", "", "");
                 Assert.Equal(5, NORTAZABridge.QueueRemaining());
                 NORTAZABridge.Stop();
@@ -224,7 +224,7 @@ namespace NORTAZA.Tests
                 Assert.Equal("{\"asset_dir\": \"/x/y\"}", File.ReadAllText(config));
                 File.WriteAllText(config, "{\"asset_dir\": \"/x/");
                 StartHere(run);
-                Assert.Equal("{\"asset_dir\": \"\"}", File.ReadAllText(config));
+                Assert.Equal("{\"asset_dir\": \"/x/", File.ReadAllText(config));
                 NORTAZABridge.Stop();
             }
         }

@@ -193,7 +193,7 @@ namespace NORTAZA
                     CreateNoWindow = true,
                     WorkingDirectory = Path.GetDirectoryName(_bridgeExe),
                 };
-                Process.Start(start);
+                Process.Start(start)?.Dispose();
             }
             catch (Exception ex)
             {
@@ -344,16 +344,12 @@ namespace NORTAZA
             }
             catch { }
 
-            // While importing, one job is taken off the local count; the size > 0 check keeps it
-            // from going negative.
-            if (State.Status == "importing" && size > 0)
-                size -= 1;
-
             int bridge = 0;
             var data = ReadBridgeStatus();
             if (data != null)
                 bridge = (int)NORTAZAJson.GetNumber(data, "queue_remaining");
 
+            // The job being imported is already renamed to .claimed and is not counted.
             // Total is local inbox jobs plus the bridge's queue_remaining from a fresh status.
             return size + bridge;
         }
@@ -509,8 +505,10 @@ namespace NORTAZA
             _sinceCheck = 0;
             EnsureDirs();
             // Rewrites the trimmed existing value, creating the config with an empty asset_dir if
-            // absent.
-            WriteConfig(ReadConfigAssetDir());
+            // absent. A config that cannot be read is left as is, keeping the saved folder.
+            string assetDir = ReadConfigAssetDir();
+            if (assetDir != "" || !File.Exists(_configFile))
+                WriteConfig(assetDir);
             State.Online = EnsureBridgeRunning();
             MakeActive();
         }
