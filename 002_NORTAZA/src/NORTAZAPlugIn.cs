@@ -136,9 +136,8 @@ namespace NORTAZA
             {
                 NORTAZABridge.Start();
                 _timer = new Eto.Forms.UITimer();
-                // One second, matching NORTAZABridge.TickIntervalSeconds; BridgeCheckTicks counts
-                // in these ticks.
-                _timer.Interval = 1.0;
+                // BridgeCheckTicks counts in these ticks.
+                _timer.Interval = NORTAZABridge.TickIntervalSeconds;
                 _timer.Elapsed += (s, a) => NORTAZABridge.Tick();
                 _timer.Start();
             }
