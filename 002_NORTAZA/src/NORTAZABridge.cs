@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -287,7 +288,7 @@ namespace NORTAZA
             RaiseChanged();
         }
 
-        private static System.Collections.Generic.Dictionary<string, object> ReadBridgeStatus()
+        private static Dictionary<string, object> ReadBridgeStatus()
         {
             try
             {
@@ -310,7 +311,7 @@ namespace NORTAZA
             return (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         }
 
-        private static void ApplyBridgeStatus(System.Collections.Generic.Dictionary<string, object> data)
+        private static void ApplyBridgeStatus(Dictionary<string, object> data)
         {
             string stage = NORTAZAJson.GetString(data, "stage").ToLowerInvariant();
             string name = NORTAZAJson.GetString(data, "name");
@@ -416,7 +417,7 @@ namespace NORTAZA
             return false;
         }
 
-        private static void ProcessJob(System.Collections.Generic.Dictionary<string, object> payload)
+        private static void ProcessJob(Dictionary<string, object> payload)
         {
             string file = NORTAZAJson.GetString(payload, "file");
             string name = NORTAZAJson.GetString(payload, "name");
