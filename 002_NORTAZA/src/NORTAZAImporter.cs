@@ -257,7 +257,7 @@ namespace NORTAZA {
       foreach (var pair in MapPatterns) {
         // An empty name gives "**_albedo.*", which matches any file ending in "_albedo" plus an
         // extension.
-        string pattern = string.Format(pair[1], (materialName ?? ""));
+        string pattern = string.Format(pair[1], materialName ?? "");
         maps[pair[0]] = FindTextureFile(folder, pattern);
       }
       return maps;
@@ -381,11 +381,11 @@ namespace NORTAZA {
         var plugin = CalvaNiaPlugIn.Instance;
         if (plugin == null) return null;
 
-        string pluginDir = plugin.SettingsDirectory;
+        string pluginSettingsDir = plugin.SettingsDirectory;
         // This goes two levels up from this plug-in's settings folder: "<base>\<name>
         // (<id>)\settings" gives "<base>". The FBX plug-in's folder is then found there by its id
         // suffix.
-        string pluginBase = Path.GetDirectoryName(Path.GetDirectoryName(pluginDir.TrimEnd(Path.DirectorySeparatorChar,
+        string pluginBase = Path.GetDirectoryName(Path.GetDirectoryName(pluginSettingsDir.TrimEnd(Path.DirectorySeparatorChar,
                             Path.AltDirectorySeparatorChar)));
         if (string.IsNullOrEmpty(pluginBase) || !Directory.Exists(pluginBase)) return null;
 
@@ -400,8 +400,8 @@ namespace NORTAZA {
         // Prefer the settings-<languageCode>.xml named like this plug-in's own
         // settings file; otherwise take the most recently written one.
         string preferred = null;
-        if (Directory.Exists(pluginDir))
-          preferred = Directory.GetFiles(pluginDir, "settings-*.xml")
+        if (Directory.Exists(pluginSettingsDir))
+          preferred = Directory.GetFiles(pluginSettingsDir, "settings-*.xml")
             .Select(Path.GetFileName).FirstOrDefault();
 
         string settings = preferred != null ? Path.Combine(settingsDir, preferred) : null;
